@@ -51,6 +51,22 @@ namespace GalaxyBookManager
             }
         }
 
+        public void Stop()
+        {
+            LogManager.Instance.Write(this);
+
+            // Takes off what Start put on, so that a later Start does not attach the handlers twice.
+            if (watcher.Status == DeviceWatcherStatus.Started || watcher.Status == DeviceWatcherStatus.EnumerationCompleted)
+            {
+                watcher.Stop();
+            }
+            watcher.Added -= Watcher_Added;
+            watcher.Updated -= Watcher_Updated;
+            watcher.Stopped -= Watcher_Stopped;
+            watcher.EnumerationCompleted -= Watcher_EnumerationCompleted;
+            watcher.Removed -= Watcher_Removed;
+        }
+
         private async void Watcher_Added(DeviceWatcher sender, DeviceInformation args)
         {
             LogManager.Instance.Write(this, "Id = " + args.Id + ", Name = " + args.Name);

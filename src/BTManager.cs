@@ -4,7 +4,6 @@ using System.Linq;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.Rfcomm;
 using Windows.Devices.Enumeration;
-using Windows.Devices.Radios;
 using Windows.Networking.Sockets;
 using Windows.UI.Notifications;
 using System.Windows.Threading;

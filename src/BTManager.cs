@@ -216,6 +216,7 @@ namespace GalaxyBookManager
         {
             //Get BT devices & Check connection state
             List<BTDevice> BTDevices = BTInfoManager.Instance.GetBTDevices();
+            TrayManager.Instance.UpdateMenuItems();
             foreach (var BT in BTDevices)
             {
                 BluetoothDevice bt = await BluetoothDevice.FromBluetoothAddressAsync(GetMACAddress(BT.MacAddress));

@@ -67,7 +67,8 @@ namespace Windows.Devices.Bluetooth
             if (ConnectionStatus != status)
             {
                 ConnectionStatus = status;
-                ConnectionStatusChanged?.Invoke(this, null);
+                // Raised on a worker thread, as the Windows Runtime raises device events.
+                Task.Run(() => ConnectionStatusChanged?.Invoke(this, null));
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using GalaxyBookManager;
 using Windows.Devices.Enumeration;
 using Xunit;
@@ -17,37 +18,37 @@ public class BTManagerTests
 
     static byte[] Answer(byte batteryCase, byte left, byte right) => new byte[] { 0xFD, 0x07, 0x00, 0x61, 0x01, 0x00, batteryCase, left, right, 0xDD };
 
-    static BTBattery ConnectForBattery(string mac) => BTManager.Instance.Connect(BTManager.Instance.GetMACAddress(mac), true).GetAwaiter().GetResult();
+    static Task<BTBattery> ConnectForBattery(string mac) => BTManager.Instance.Connect(BTManager.Instance.GetMACAddress(mac), true);
 
     [Fact]
-    public void ConnectAsksTheBatteryServiceAndReadsCaseLeftAndRight()
+    public async Task ConnectAsksTheBatteryServiceAndReadsCaseLeftAndRight()
     {
         var service = TestHost.Simulate("20:00:00:00:00:01", "Buds Battery", batteryAnswer: Answer(50, 80, 70));
         TestHost.StartWith(TestHost.Device("20:00:00:00:00:01", "Buds Battery", sync: "false", deviceCode: "0101"));
 
-        var battery = ConnectForBattery("20:00:00:00:00:01");
+        var battery = await ConnectForBattery("20:00:00:00:00:01");
         Assert.True(battery.bResult);
         Assert.Equal(new byte[] { 0xFF, 0x00, 0x14, 0x00, 0xFE }, service.Received.Last());
         Assert.Equal(new[] { "50", "80", "70", "70" }, new[] { battery.Case, battery.Left, battery.Right, battery.Earbuds });
 
         // 0x65 is a part that is away, 0x7F one that has no battery to report.
         service.Answer = Answer(0x65, 0x7F, 60);
-        battery = ConnectForBattery("20:00:00:00:00:01");
+        battery = await ConnectForBattery("20:00:00:00:00:01");
         Assert.Equal(new[] { " ", null, "60", null }, new[] { battery.Case, battery.Left, battery.Right, battery.Earbuds });
 
         // Earbuds that differ by 15 or more are not shown as one level.
         service.Answer = Answer(40, 80, 65);
-        battery = ConnectForBattery("20:00:00:00:00:01");
+        battery = await ConnectForBattery("20:00:00:00:00:01");
         Assert.Equal(new[] { "40", "80", "65", null }, new[] { battery.Case, battery.Left, battery.Right, battery.Earbuds });
 
         service.Answer = Answer(40, 80, 65).Take(9).ToArray();
-        battery = ConnectForBattery("20:00:00:00:00:01");
+        battery = await ConnectForBattery("20:00:00:00:00:01");
         Assert.True(battery.bResult);
         Assert.Equal(new string[] { null, null, null, null }, new[] { battery.Case, battery.Left, battery.Right, battery.Earbuds });
     }
 
     [Fact]
-    public void ConnectFailsWithoutABLEEntryOrWhenPairingTimesOut()
+    public async Task ConnectFailsWithoutABLEEntryOrWhenPairingTimesOut()
     {
         TestHost.Simulate("20:00:00:00:00:02", "Buds Gone", batteryAnswer: Answer(50, 80, 70));
         var unpaired = TestHost.Simulate("20:00:00:00:00:03", "Buds Unpaired", paired: false, batteryAnswer: Answer(50, 80, 70));
@@ -55,32 +56,32 @@ public class BTManagerTests
         TestHost.StartWith(TestHost.Device("20:00:00:00:00:02", "Buds Gone", sync: "false", deviceCode: "0101"));
         TestHost.StartWith(TestHost.Device("20:00:00:00:00:03", "Buds Unpaired", sync: "false", deviceCode: "0101"));
 
-        Assert.False(ConnectForBattery("20:00:00:00:00:02").bResult);
+        Assert.False((await ConnectForBattery("20:00:00:00:00:02")).bResult);
 
-        var battery = ConnectForBattery("20:00:00:00:00:03");
+        var battery = await ConnectForBattery("20:00:00:00:00:03");
         Assert.False(battery.bResult);
         Assert.Equal("Buds Unpaired", battery.DeviceName);
         Assert.Empty(unpaired.Received);
     }
 
     [Fact]
-    public void ConnectWithoutDeviceCodeButSyncedSucceedsWithoutAsking()
+    public async Task ConnectWithoutDeviceCodeButSyncedSucceedsWithoutAsking()
     {
         var service = TestHost.Simulate("20:00:00:00:00:04", "Buds Synced", batteryAnswer: Answer(50, 80, 70));
         TestHost.StartWith(TestHost.Device("20:00:00:00:00:04", "Buds Synced", sync: "true"));
 
-        var battery = ConnectForBattery("20:00:00:00:00:04");
+        var battery = await ConnectForBattery("20:00:00:00:00:04");
         Assert.True(battery.bResult);
         Assert.Empty(service.Received);
         Assert.Null(battery.Left);
     }
 
     [Fact]
-    public void DisconnectCountsADisconnectedDeviceAsDoneAndAnUnknownOneAsFailed()
+    public async Task DisconnectCountsADisconnectedDeviceAsDoneAndAnUnknownOneAsFailed()
     {
         TestHost.Simulate("20:00:00:00:00:05", "Buds Idle");
 
-        Assert.True(BTManager.Instance.Disconnect(BTManager.Instance.GetMACAddress("20:00:00:00:00:05")).GetAwaiter().GetResult());
-        Assert.False(BTManager.Instance.Disconnect(BTManager.Instance.GetMACAddress("20:00:00:00:00:06")).GetAwaiter().GetResult());
+        Assert.True(await BTManager.Instance.Disconnect(BTManager.Instance.GetMACAddress("20:00:00:00:00:05")));
+        Assert.False(await BTManager.Instance.Disconnect(BTManager.Instance.GetMACAddress("20:00:00:00:00:06")));
     }
 }

@@ -1,12 +1,14 @@
+using System;
 using System.Linq;
 using GalaxyBookManager;
 using Windows.Devices.Bluetooth;
+using Windows.System;
 using Xunit;
 
 public class TrayManagerTests
 {
     [Fact]
-    public void MenuListsEachDeviceWithTheConnectedOneCheckedThenSettings()
+    public void MenuListsEachDeviceWithTheConnectedOneCheckedThenTheSettingsItem()
     {
         TestHost.Simulate("10:00:00:00:00:01", "Buds One", connected: true);
         TestHost.Simulate("10:00:00:00:00:02", "Buds Two");
@@ -19,6 +21,9 @@ public class TrayManagerTests
         TrayManager.Instance.EnableMenuItems(false);
         Assert.Equal(new[] { false, false, true, true }, items.Select(x => x.Enabled));
         TrayManager.Instance.EnableMenuItems(true);
+
+        items.Last().PerformClick();
+        Assert.Contains(new Uri("sec-uap-galaxysetting://btsync"), Launcher.Launched);
     }
 
     [Fact]

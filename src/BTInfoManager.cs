@@ -98,9 +98,11 @@ namespace GalaxyBookManager
                 LogManager.Instance.Write(this, "DBFilePath exsit");
 
                 // Up to 10 attempts, 100 ms apart, in case the file is busy. If every attempt
-                // fails, the empty list is returned and replaces the in-memory list.
+                // fails, the in-memory list is returned (an empty one on the first load), so that a
+                // later save does not empty the file.
                 for (int i = 0; i < 10; i++)
                 {
+                    StreamReader reader = null;
                     try
                     {
                         XmlRootAttribute xRoot = new XmlRootAttribute();
@@ -109,7 +111,7 @@ namespace GalaxyBookManager
                         xRoot.ElementName = "BTDeviceListProperties";
                         xRoot.IsNullable = true;
                         XmlSerializer xSerializer = new XmlSerializer(typeof(List<BTDevice>), xRoot);
-                        StreamReader reader = new StreamReader(DBFilePath);
+                        reader = new StreamReader(DBFilePath);
                         list = xSerializer.Deserialize(reader) as List<BTDevice>;
                         reader.Close();
                         reader.Dispose();
@@ -122,7 +124,9 @@ namespace GalaxyBookManager
                     }
                     catch (Exception ex)
                     {
+                        reader?.Dispose();
                         LogManager.Instance.Write(this, "ex = " + ex.Message);
+                        if (i == 9 && _BTDeviceList != null) { list = _BTDeviceList; }
                         System.Threading.Thread.Sleep(100);
                         continue;
                     }
@@ -275,8 +279,12 @@ namespace GalaxyBookManager
             }
             finally
             {
-                watcher.Changed += FileWatcher_Changed;
-                watcher.EnableRaisingEvents = true;
+                // Stop may have disposed the watcher meanwhile.
+                if (watcher != null)
+                {
+                    watcher.Changed += FileWatcher_Changed;
+                    watcher.EnableRaisingEvents = true;
+                }
                 LogManager.Instance.Write(this, "ChangeType = " + e.ChangeType + " - Done");
             }
         }
@@ -294,7 +302,7 @@ namespace GalaxyBookManager
             {
                 foreach (var device in _BTDeviceList)
                 {
-                    if (device.Action.Equals("Connect"))
+                    if (device.Action == "Connect")
                     {
                         // Handling a request counts as the guide having been seen, so the guide
                         // toast is not offered later.
@@ -332,7 +340,7 @@ namespace GalaxyBookManager
 
                         break;
                     }
-                    if (device.Action.Equals("Disconnect"))
+                    if (device.Action == "Disconnect")
                     {
                         if (App.IsRunningAsUwp && !Windows.Storage.ApplicationData.Current.LocalSettings.Values.ContainsKey("GuideShowed"))
                         {

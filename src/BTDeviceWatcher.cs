@@ -38,8 +38,8 @@ namespace GalaxyBookManager
             LogManager.Instance.Write(this);
 
             // Handlers are attached only when the watcher is not already running, so calling Start
-            // again while started does not attach them twice.
-            if (watcher.Status != DeviceWatcherStatus.Started)
+            // again while started, or after its first enumeration, does not attach them twice.
+            if (watcher.Status != DeviceWatcherStatus.Started && watcher.Status != DeviceWatcherStatus.EnumerationCompleted)
             {
                 watcher.Added += Watcher_Added;
                 watcher.Updated += Watcher_Updated;
@@ -138,8 +138,8 @@ namespace GalaxyBookManager
                         return;
                     }
 
-                    // Block for 1sec
-                    new System.Threading.ManualResetEvent(false).WaitOne(1000);
+                    // Wait for 1sec
+                    await System.Threading.Tasks.Task.Delay(1000);
                     ulong mac = BTManager.Instance.GetMACAddress(address);
                     // The battery toast appears only when the connect attempt reports success.
                     BTBattery result = await BTManager.Instance.Connect(mac, true);

@@ -118,6 +118,7 @@ namespace GalaxyBookManager
 
         private async void RegChangedCallback(object state, bool timedOut)
         {
+            bool rearmed = false;
             try
             {
                 LogManager.Instance.Write(this, null, "RegChangedCallback");
@@ -133,6 +134,7 @@ namespace GalaxyBookManager
                 // Re-arm before reading the value, so that a change made after this read still
                 // raises a new callback.
                 WatchBluetoothRegistry();
+                rearmed = true;
 
                 // re-read the BT status from the Registry
                 object value = btRadioKey.GetValue("State");
@@ -186,8 +188,11 @@ namespace GalaxyBookManager
             }
             catch(Exception ex)
             {
-                // Re-arms after a failure so the radio watch does not stop.
-                WatchBluetoothRegistry();
+                // Re-arms after a failure before the re-arm above, so the radio watch does not stop.
+                if (!rearmed)
+                {
+                    WatchBluetoothRegistry();
+                }
                 LogManager.Instance.Write(this, "ex = " + ex.Message, "RegChangedCallback");
             }
         }
@@ -276,8 +281,9 @@ namespace GalaxyBookManager
                         var BLE = BLEList.Find(x => x.MacAddress.Replace(":", "") == sender.BluetoothAddress.ToString("X12"));
                         // Connect sets bOpenSocket to true before it pairs and while it holds the
                         // battery socket. Skipping here keeps this handler, which fires when that
-                        // pairing connects, from opening a second socket to the same service.
-                        if (BLE.bOpenSocket)
+                        // pairing connects, from opening a second socket to the same service. A
+                        // device with no BLE entry has no Connect running, since Connect needs one.
+                        if (BLE != null && BLE.bOpenSocket)
                         {
                             LogManager.Instance.Write(this, "BLE.bOpenSocket = " + BLE.bOpenSocket, "Bt_ConnectionStatusChanged");
                         }
@@ -390,6 +396,7 @@ namespace GalaxyBookManager
                                             }
                                         }
                                         writer?.Dispose();
+                                        socket.Dispose();
                                         // Stops after the first battery service that connects. If
                                         // the attempt throws, the loop moves on to the next
                                         // matching service.
@@ -580,6 +587,7 @@ namespace GalaxyBookManager
                     if (services == null)
                     {
                         LogManager.Instance.Write(this, "services == null", "Connect");
+                        BLE.bOpenSocket = false;
                         btInfo = new BTBattery(BLE, false);
                         return btInfo;
                     }
@@ -641,6 +649,7 @@ namespace GalaxyBookManager
                                 if (string.IsNullOrWhiteSpace(BLE.DeviceCode) && BLE.Sync.Equals("true"))
                                 {
                                     BLE.bOpenSocket = false;
+                                    socket.Dispose();
                                     break;
                                 }
 
@@ -711,6 +720,7 @@ namespace GalaxyBookManager
 
                                 BLE.bOpenSocket = false;
                                 writer?.Dispose();
+                                socket.Dispose();
                                 break;
                             }
                             catch (Exception ex1)
@@ -738,6 +748,8 @@ namespace GalaxyBookManager
                     LogManager.Instance.Write(this, "Already Connected", "Connect");
                     btInfo = new BTBattery(BLE, true);
                 }
+                // Also when no battery service was found or none was opened.
+                BLE.bOpenSocket = false;
             }
             catch (Exception ex2)
             {

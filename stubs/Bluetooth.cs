@@ -82,6 +82,14 @@ namespace Windows.Devices.Bluetooth
             return service;
         }
 
+        internal static DeviceInformation[] PairedDevices()
+        {
+            lock (radio)
+            {
+                return radio.Where(x => x.DeviceInformation.Pairing.IsPaired).Select(x => x.DeviceInformation).ToArray();
+            }
+        }
+
         internal static RfcommDeviceService FindService(HostName host, string serviceName)
         {
             lock (radio)
@@ -165,6 +173,8 @@ namespace Windows.Devices.Bluetooth.Rfcomm
         /// </summary>
         public byte[] Answer { get; set; }
         public List<byte[]> Received { get; } = new List<byte[]>();
+
+        internal Networking.Sockets.StreamSocket Socket;
 
         public void Dispose() { }
     }
@@ -329,7 +339,9 @@ namespace Windows.Devices.Enumeration
     }
 
     /// <summary>
-    /// Raises Added, while started, for each device that is paired or that comes into reach paired.
+    /// Raises Added, while started, for each device that is paired or that comes into reach paired. Once
+    /// started, it first announces the devices already paired, on a worker thread, then its status is
+    /// EnumerationCompleted; it can be started again only after Stop.
     /// </summary>
     public sealed class DeviceWatcher
     {
@@ -345,11 +357,33 @@ namespace Windows.Devices.Enumeration
 
         public void Start()
         {
+            if (Status != DeviceWatcherStatus.Created && Status != DeviceWatcherStatus.Stopped && Status != DeviceWatcherStatus.Aborted)
+            {
+                throw new InvalidOperationException("A watcher that is " + Status + " cannot be started");
+            }
             Status = DeviceWatcherStatus.Started;
             lock (started)
             {
                 started.Add(this);
             }
+            Task.Run(() =>
+            {
+                try
+                {
+                    foreach (var device in Bluetooth.BluetoothDevice.PairedDevices())
+                    {
+                        Added?.Invoke(this, device);
+                    }
+                }
+                finally
+                {
+                    if (Status == DeviceWatcherStatus.Started)
+                    {
+                        Status = DeviceWatcherStatus.EnumerationCompleted;
+                        EnumerationCompleted?.Invoke(this, null);
+                    }
+                }
+            });
         }
 
         public void Stop()

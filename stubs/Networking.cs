@@ -1,6 +1,7 @@
 // Stand-in for the Windows Runtime's Windows.Networking, .Sockets and .Connectivity where there is no
 // Windows Runtime. A StreamSocket connects to a simulated RFCOMM service (see BluetoothDevice.AddService),
-// hands it what it writes and reads back its answer; connecting also connects the service's device.
+// hands it what it writes and reads back its answer; connecting also connects the service's device. A service
+// takes one socket at a time, until that socket is disposed.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices.WindowsRuntime;
@@ -41,14 +42,36 @@ namespace Windows.Networking.Sockets
 
         public Task ConnectAsync(HostName remoteHostName, string remoteServiceName)
         {
-            stream.Service = BluetoothDevice.FindService(remoteHostName, remoteServiceName)
+            var service = BluetoothDevice.FindService(remoteHostName, remoteServiceName)
                 ?? throw new InvalidOperationException("No service " + remoteServiceName + " answers at " + remoteHostName);
+            lock (service)
+            {
+                if (service.Socket != null)
+                {
+                    throw new InvalidOperationException("Service " + remoteServiceName + " at " + remoteHostName + " is held by another socket");
+                }
+                service.Socket = this;
+            }
+            stream.Service = service;
             Information.RemotePort = remoteServiceName;
             stream.Service.Device.SetConnectionStatus(BluetoothConnectionStatus.Connected);
             return Task.CompletedTask;
         }
 
-        public void Dispose() { }
+        public void Dispose()
+        {
+            var service = stream.Service;
+            if (service != null)
+            {
+                lock (service)
+                {
+                    if (service.Socket == this)
+                    {
+                        service.Socket = null;
+                    }
+                }
+            }
+        }
 
         private sealed class Stream : IInputStream, IOutputStream
         {

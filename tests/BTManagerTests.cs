@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using GalaxyBookManager;
+using Windows.Devices.Bluetooth;
 using Windows.Devices.Enumeration;
 using Xunit;
 
@@ -74,6 +75,24 @@ public class BTManagerTests
         Assert.True(battery.bResult);
         Assert.Empty(service.Received);
         Assert.Null(battery.Left);
+
+        // The socket is let go once connected, so the service answers the next connect.
+        Assert.True((await ConnectForBattery("20:00:00:00:00:04")).bResult);
+    }
+
+    [Fact]
+    public async Task ConnectWithoutABatteryReadLeavesNoSocketMarkedOpen()
+    {
+        TestHost.Simulate("20:00:00:00:00:07", "Buds Near", connected: true);
+        BluetoothDevice.Add(new BluetoothDevice(BTManager.Instance.GetMACAddress("20:00:00:00:00:08"), "Buds Serviceless"));
+        TestHost.StartWith(TestHost.Device("20:00:00:00:00:07", "Buds Near", sync: "false", deviceCode: "0101"), TestHost.Device("20:00:00:00:00:08", "Buds Serviceless", sync: "false", deviceCode: "0101"));
+
+        // Already connected, and no battery asked for.
+        Assert.True((await BTManager.Instance.Connect(BTManager.Instance.GetMACAddress("20:00:00:00:00:07"))).bResult);
+        // No battery service among the device's services.
+        Assert.False((await ConnectForBattery("20:00:00:00:00:08")).bResult);
+
+        Assert.All(BLEWatcher.Instance.GetBLEDeviceList(), x => Assert.False(x.bOpenSocket, x.DeviceName));
     }
 
     [Fact]

@@ -102,10 +102,12 @@ namespace GalaxyBookManager
 		public static bool IsGalaxyBudsUWPActive()
 		{
 			GetWindowThreadProcessId(GetForegroundWindow(), out var ProcessId);
-			Process processById = Process.GetProcessById((int)ProcessId);
-			if (processById.ProcessName.ToLower().Equals("applicationframehost") && processById.MainWindowTitle.ToLower().Equals("galaxy buds"))
+			using (Process processById = Process.GetProcessById((int)ProcessId))
 			{
-				return true;
+				if (processById.ProcessName.ToLower().Equals("applicationframehost") && processById.MainWindowTitle.ToLower().Equals("galaxy buds"))
+				{
+					return true;
+				}
 			}
 			return false;
 		}

@@ -262,7 +262,9 @@ namespace GalaxyBookManager
                         filename = "/Assets/bt_sync_off_d.ico";
                     }
                 }
+                var previousIcon = _trayIcon.Icon;
                 _trayIcon.Icon = new System.Drawing.Icon(System.Windows.Application.GetResourceStream(new Uri(filename, UriKind.Relative)).Stream);
+                previousIcon?.Dispose();
             }
             catch (Exception ex)
             {
@@ -637,8 +639,9 @@ namespace GalaxyBookManager
                 var bleList = BLEWatcher.Instance.GetBLEDeviceList();
                 var bleInfo = bleList.Find(x => x.MacAddress == result.MacAddress);
                 // The scan-response name is preferred, and the advertised name is used when it is
-                // empty. The name is both the toast title and the key for the picture fallback.
-                var name = string.IsNullOrEmpty(bleInfo.DeviceNameScanResponse) ? bleInfo.DeviceName : bleInfo.DeviceNameScanResponse;
+                // empty; a device missing from the BLE list keeps the result's name. The name is
+                // both the toast title and the key for the picture fallback.
+                var name = bleInfo == null ? result.DeviceName : string.IsNullOrEmpty(bleInfo.DeviceNameScanResponse) ? bleInfo.DeviceName : bleInfo.DeviceNameScanResponse;
 
                 LogManager.Instance.Write(this, "name = " + name + ", result = " + result.bResult, nameof(ShowBatteryToast));
 
@@ -1097,6 +1100,7 @@ namespace GalaxyBookManager
             LogManager.Instance.Write(this, null, nameof(Timer_Tick));
 
             count++;
+            var previousIcon = _trayIcon.Icon;
 
             // Odd ticks show frame 2 and even ticks frame 1. count is reset after the connect so
             // the next animation starts on frame 2.
@@ -1108,6 +1112,7 @@ namespace GalaxyBookManager
             {
                 _trayIcon.Icon = new System.Drawing.Icon(System.Windows.Application.GetResourceStream(new Uri(currentTheme == WindowsTheme.Light ? "/Assets/bt_sync_loading_1_l.ico" : "/Assets/bt_sync_loading_1_d.ico", UriKind.Relative)).Stream);
             }
+            previousIcon?.Dispose();
         }
 
         int count = 0;

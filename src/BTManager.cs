@@ -646,7 +646,7 @@ namespace GalaxyBookManager
                                 // When the device code is empty and Sync is "true", success is
                                 // reported right after the socket connects, and no battery query
                                 // is sent.
-                                if (string.IsNullOrWhiteSpace(BLE.DeviceCode) && BLE.Sync.Equals("true"))
+                                if (string.IsNullOrWhiteSpace(BLE.DeviceCode) && BLE.Sync == "true")
                                 {
                                     BLE.bOpenSocket = false;
                                     socket.Dispose();

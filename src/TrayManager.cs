@@ -332,7 +332,7 @@ namespace GalaxyBookManager
                                                     new EventHandler(OnSelectBT))
                         {
                             Tag = btData.MacAddress,
-                            Checked = btData.Status.Equals("Connected") ? true : false
+                            Checked = btData.Status == "Connected" ? true : false
 
                         });
                     }

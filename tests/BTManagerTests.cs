@@ -46,6 +46,11 @@ public class BTManagerTests
         battery = await ConnectForBattery("20:00:00:00:00:01");
         Assert.True(battery.bResult);
         Assert.Equal(new string[] { null, null, null, null }, new[] { battery.Case, battery.Left, battery.Right, battery.Earbuds });
+
+        // A device listed with neither a device code nor a sync value is asked too.
+        TestHost.Simulate("20:00:00:00:00:09", "Buds Unsynced", batteryAnswer: Answer(50, 80, 70));
+        TestHost.StartWith(TestHost.Device("20:00:00:00:00:09", "Buds Unsynced", sync: null));
+        Assert.Equal("80", (await ConnectForBattery("20:00:00:00:00:09")).Left);
     }
 
     [Fact]

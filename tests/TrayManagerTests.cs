@@ -12,7 +12,8 @@ public class TrayManagerTests
     {
         TestHost.Simulate("10:00:00:00:00:01", "Buds One", connected: true);
         TestHost.Simulate("10:00:00:00:00:02", "Buds Two");
-        TestHost.StartWith(TestHost.Device("10:00:00:00:00:01", "Buds One"), TestHost.Device("10:00:00:00:00:02", "Buds Two"));
+        // The settings app may leave a device's status out of the file.
+        TestHost.StartWith(TestHost.Device("10:00:00:00:00:01", "Buds One"), TestHost.Device("10:00:00:00:00:02", "Buds Two", status: null));
 
         var items = TestHost.TrayMenu();
         Assert.Equal(new[] { "Buds One", "Buds Two", "-", "Go to settings" }, items.Select(x => x.Text));

@@ -82,14 +82,6 @@ namespace Windows.Devices.Bluetooth
             return service;
         }
 
-        internal static DeviceInformation[] PairedDevices()
-        {
-            lock (radio)
-            {
-                return radio.Where(x => x.DeviceInformation.Pairing.IsPaired).Select(x => x.DeviceInformation).ToArray();
-            }
-        }
-
         internal static RfcommDeviceService FindService(HostName host, string serviceName)
         {
             lock (radio)
@@ -340,8 +332,7 @@ namespace Windows.Devices.Enumeration
 
     /// <summary>
     /// Raises Added, while started, for each device that is paired or that comes into reach paired. Once
-    /// started, it first announces the devices already paired, on a worker thread, then its status is
-    /// EnumerationCompleted; it can be started again only after Stop.
+    /// started, its first enumeration completes on a worker thread; it can be started again only after Stop.
     /// </summary>
     public sealed class DeviceWatcher
     {
@@ -368,20 +359,10 @@ namespace Windows.Devices.Enumeration
             }
             Task.Run(() =>
             {
-                try
+                if (Status == DeviceWatcherStatus.Started)
                 {
-                    foreach (var device in Bluetooth.BluetoothDevice.PairedDevices())
-                    {
-                        Added?.Invoke(this, device);
-                    }
-                }
-                finally
-                {
-                    if (Status == DeviceWatcherStatus.Started)
-                    {
-                        Status = DeviceWatcherStatus.EnumerationCompleted;
-                        EnumerationCompleted?.Invoke(this, null);
-                    }
+                    Status = DeviceWatcherStatus.EnumerationCompleted;
+                    EnumerationCompleted?.Invoke(this, null);
                 }
             });
         }

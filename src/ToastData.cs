@@ -269,4 +269,26 @@ namespace GalaxyBookManager
         public bool IsLoop { get; set; }
         public bool IsSilent { get; set; }
     }
+
+    public enum ActivationTypeOption
+    {
+        Foreground,
+        Background,
+        Protocol,
+        System
+    }
+
+    public enum DurationOption
+    {
+        Short,
+        Long
+    }
+
+    public enum ScenarioOption
+    {
+        Default,
+        Alarm,
+        Reminder,
+        IncomingCall
+    }
 }

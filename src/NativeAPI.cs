@@ -80,8 +80,7 @@ namespace GalaxyBookManager
 			StringBuilder stringBuilder = new StringBuilder(0);
 			GetCurrentPackageFullName(ref packageFullNameLength, stringBuilder);
 			stringBuilder = new StringBuilder(packageFullNameLength);
-			int currentPackageFullName = GetCurrentPackageFullName(ref packageFullNameLength, stringBuilder);
-			return currentPackageFullName != APPMODEL_ERROR_NO_PACKAGE;
+			return GetCurrentPackageFullName(ref packageFullNameLength, stringBuilder) != APPMODEL_ERROR_NO_PACKAGE;
 		}
 
 		private static bool IsWindows7OrLower
@@ -90,17 +89,16 @@ namespace GalaxyBookManager
 			{
 				int major = Environment.OSVersion.Version.Major;
 				int minor = Environment.OSVersion.Version.Minor;
-				double num = major + minor / 10.0;
-				return num <= 6.1;
+				return major + minor / 10.0 <= 6.1;
 			}
 		}
 
 		public static bool IsGalaxyBudsUWPActive()
 		{
-			GetWindowThreadProcessId(GetForegroundWindow(), out var ProcessId);
-			using (Process processById = Process.GetProcessById((int)ProcessId))
+			GetWindowThreadProcessId(GetForegroundWindow(), out var processId);
+			using (Process process = Process.GetProcessById((int)processId))
 			{
-				if (processById.ProcessName.ToLower().Equals("applicationframehost") && processById.MainWindowTitle.ToLower().Equals("galaxy buds"))
+				if (process.ProcessName.ToLower().Equals("applicationframehost") && process.MainWindowTitle.ToLower().Equals("galaxy buds"))
 				{
 					return true;
 				}
@@ -111,32 +109,32 @@ namespace GalaxyBookManager
 		public static bool DisconnectBTNative(long addr)
 		{
 			LogManager.Instance.Write("DisconnectBTNative", "DisconnectBTNative");
-			bool flag = false;
+			bool bResult = false;
 			try
 			{
 				IntPtr phRadio = IntPtr.Zero;
 				int ioControlCode = 4259852;
 				BLUETOOTH_FIND_RADIO_PARAMS pbtfrp = default(BLUETOOTH_FIND_RADIO_PARAMS);
 				pbtfrp.dwSize = Marshal.SizeOf(typeof(BLUETOOTH_FIND_RADIO_PARAMS));
-				IntPtr intPtr = BluetoothFindFirstRadio(ref pbtfrp, ref phRadio);
-				int BytesReturned = 0;
-				while (!flag && phRadio != IntPtr.Zero)
+				IntPtr hFind = BluetoothFindFirstRadio(ref pbtfrp, ref phRadio);
+				int bytesReturned = 0;
+				while (!bResult && phRadio != IntPtr.Zero)
 				{
-					flag = DeviceIoControl(phRadio, ioControlCode, ref addr, 8, IntPtr.Zero, 0, ref BytesReturned, IntPtr.Zero);
+					bResult = DeviceIoControl(phRadio, ioControlCode, ref addr, 8, IntPtr.Zero, 0, ref bytesReturned, IntPtr.Zero);
 					CloseHandle(phRadio);
-					if (!flag && !BluetoothFindNextRadio(intPtr, ref phRadio))
+					if (!bResult && !BluetoothFindNextRadio(hFind, ref phRadio))
 					{
 						phRadio = IntPtr.Zero;
 					}
 				}
-				BluetoothFindRadioClose(intPtr);
-				LogManager.Instance.Write("DisconnectBTNative - result = " + flag, "DisconnectBTNative");
+				BluetoothFindRadioClose(hFind);
+				LogManager.Instance.Write("DisconnectBTNative - result = " + bResult, "DisconnectBTNative");
 			}
 			catch (Exception ex)
 			{
 				LogManager.Instance.Write("DisconnectBTNative - ex = " + ex.Message, "DisconnectBTNative");
 			}
-			return flag;
+			return bResult;
 		}
 	}
 }

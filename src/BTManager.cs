@@ -233,7 +233,7 @@ namespace GalaxyBookManager
                 {
                     // Checking the address first stops a second handler from being attached for
                     // the same device on repeated init calls.
-                    if (!BTDeviceList.Exists(x => x.BluetoothAddress == BTManager.Instance.GetMACAddress(BT.MacAddress)))
+                    if (!BTDeviceList.Exists(x => x.BluetoothAddress == GetMACAddress(BT.MacAddress)))
                     {
                         bt.ConnectionStatusChanged += Bt_ConnectionStatusChanged;
                         BTDeviceList.Add(bt);
@@ -242,7 +242,7 @@ namespace GalaxyBookManager
 
                 // Other code compares against the literal strings "Connected" and "Paired".
                 BT.Status = bt.ConnectionStatus == BluetoothConnectionStatus.Connected ? "Connected" : "Paired";
-                TrayManager.Instance.UpdateMenuItems(BT.MacAddress, BT.Status == "Connected" ? true : false);
+                TrayManager.Instance.UpdateMenuItems(BT.MacAddress, BT.Status == "Connected");
             }
 
             TrayManager.Instance.UpdateTrayIcon();
@@ -253,10 +253,8 @@ namespace GalaxyBookManager
             LogManager.Instance.Write(this, sender.Name + " - IsPaired = " + sender.DeviceInformation.Pairing.IsPaired + ", ConnectionStatus = " + sender.ConnectionStatus, "Bt_ConnectionStatusChanged");
             try
             {
-                // This local list shadows the BTDeviceList field. It holds BTInfoManager's
-                // entries, not BluetoothDevice objects.
-                List<BTDevice> BTDeviceList = BTInfoManager.Instance.GetBTDevices();
-                foreach (var BT in BTDeviceList)
+                List<BTDevice> btDevices = BTInfoManager.Instance.GetBTDevices();
+                foreach (var BT in btDevices)
                 {
                     if (GetMACAddress(BT.MacAddress) != sender.BluetoothAddress)
                         continue;
@@ -264,7 +262,7 @@ namespace GalaxyBookManager
                     if (sender.ConnectionStatus == BluetoothConnectionStatus.Connected)
                     {
                         BT.Status = "Connected";
-                        TrayManager.Instance.UpdateMenuItems(BT.MacAddress, BT.Status == "Connected" ? true : false);
+                        TrayManager.Instance.UpdateMenuItems(BT.MacAddress, BT.Status == "Connected");
 
                         // update BLE State
                         BLEWatcher.Instance.UpdateState(BT);
@@ -439,7 +437,7 @@ namespace GalaxyBookManager
                         }
                     }
 
-                    TrayManager.Instance.UpdateMenuItems(BT.MacAddress, BT.Status == "Connected" ? true : false);
+                    TrayManager.Instance.UpdateMenuItems(BT.MacAddress, BT.Status == "Connected");
 
                     // update BLE State
                     BLEWatcher.Instance.UpdateState(BT);
@@ -552,12 +550,12 @@ namespace GalaxyBookManager
                 // Set before pairing because pairing can raise ConnectionStatusChanged. Every
                 // early return after this point resets it to false.
                 BLE.bOpenSocket = true;
-                var paireResult = await Pair(bt);
-                if (paireResult == DevicePairingResultStatus.Paired || paireResult == DevicePairingResultStatus.AlreadyPaired)
+                var pairResult = await Pair(bt);
+                if (pairResult == DevicePairingResultStatus.Paired || pairResult == DevicePairingResultStatus.AlreadyPaired)
                 {
                     pairingState = true;
                 }
-                else if (paireResult == DevicePairingResultStatus.AuthenticationTimeout)
+                else if (pairResult == DevicePairingResultStatus.AuthenticationTimeout)
                 {
                     BLE.bOpenSocket = false;
                     btInfo = new BTBattery(BLE, false);
@@ -566,8 +564,8 @@ namespace GalaxyBookManager
                 else
                 {
                     await Task.Delay(5000);
-                    paireResult = await Pair(bt);
-                    if (paireResult == DevicePairingResultStatus.Paired || paireResult == DevicePairingResultStatus.AlreadyPaired)
+                    pairResult = await Pair(bt);
+                    if (pairResult == DevicePairingResultStatus.Paired || pairResult == DevicePairingResultStatus.AlreadyPaired)
                         pairingState = true;
                     else
                     {
@@ -775,8 +773,7 @@ namespace GalaxyBookManager
                 //Service ID: budsSerialPortProfile(sync)
                 //Port: 1(midi)
                 //Host Name: [AA:BB:CC:DD:EE]
-                StreamSocket socket = null;
-                socket = new StreamSocket();
+                StreamSocket socket = new StreamSocket();
                 try
                 {
                     await socket.ConnectAsync(service.ConnectionHostName, service.ConnectionServiceName);

@@ -70,11 +70,11 @@ namespace GalaxyBookManager
             // Reads the current user's hive through the 64-bit view. The key is opened read-only
             // and created only when missing, so a handle always exists for later reads and change
             // notification.
-            RegistryKey localMachineX64View = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.CurrentUser, RegistryView.Registry64);
-            themeRegKey = localMachineX64View.OpenSubKey(RegistryKeyPath, false);
+            RegistryKey currentUserX64View = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.CurrentUser, RegistryView.Registry64);
+            themeRegKey = currentUserX64View.OpenSubKey(RegistryKeyPath, false);
             if (themeRegKey == null)
             {
-                themeRegKey = localMachineX64View.CreateSubKey(RegistryKeyPath);
+                themeRegKey = currentUserX64View.CreateSubKey(RegistryKeyPath);
             }
 
             currentTheme = GetWindowsTheme();
@@ -104,8 +104,7 @@ namespace GalaxyBookManager
 
         private WindowsTheme GetWindowsTheme()
         {
-            var key = themeRegKey;
-            var registryValueObject = key.GetValue(RegistryValueName);
+            var registryValueObject = themeRegKey.GetValue(RegistryValueName);
             // A missing value is treated as dark. A stored 0 is dark, and any positive DWORD is
             // light.
             if (registryValueObject == null)
@@ -129,9 +128,9 @@ namespace GalaxyBookManager
                 // itself are watched (no subkeys), and with the async flag the call returns at
                 // once and signals the event when a value changes.
                 NativeAPI.RegNotifyChangeKeyValue(themeRegKey.Handle, false, 0x00000004 /*REG_NOTIFY_CHANGE_LAST_SET*/, wait.SafeWaitHandle, true);
-                // Timeout -1 waits without limit. executeOnlyOnce is true, so the callback runs a
-                // single time and must re-arm the watch itself.
-                waitHandle = ThreadPool.RegisterWaitForSingleObject(wait, RegChangedCallback, "ThemeChanged", -1, true);
+                // Timeout.Infinite waits without limit. executeOnlyOnce is true, so the callback
+                // runs a single time and must re-arm the watch itself.
+                waitHandle = ThreadPool.RegisterWaitForSingleObject(wait, RegChangedCallback, "ThemeChanged", Timeout.Infinite, true);
             }
             catch (Exception ex)
             {
@@ -332,7 +331,7 @@ namespace GalaxyBookManager
                                                     new EventHandler(OnSelectBT))
                         {
                             Tag = btData.MacAddress,
-                            Checked = btData.Status == "Connected" ? true : false
+                            Checked = btData.Status == "Connected"
 
                         });
                     }
@@ -394,10 +393,10 @@ namespace GalaxyBookManager
         /// 블루투스 연결상태 업데이트
         /// </summary>
         /// <param name="MAC"></param>
-        /// <param name="bConneced"></param>
-        public void UpdateMenuItems(string MAC, bool bConneced)
+        /// <param name="bConnected"></param>
+        public void UpdateMenuItems(string MAC, bool bConnected)
         {
-            LogManager.Instance.Write(this, "MAC = " + MAC + ", bConneced = " + bConneced, nameof(UpdateMenuItems));
+            LogManager.Instance.Write(this, "MAC = " + MAC + ", bConnected = " + bConnected, nameof(UpdateMenuItems));
 
             try
             {
@@ -411,7 +410,7 @@ namespace GalaxyBookManager
                         // nothing.
                         if (menu.Tag != null && (menu.Tag as string).Equals(MAC))
                         {
-                            menu.Checked = bConneced;
+                            menu.Checked = bConnected;
                         }
                     }
                 }
@@ -464,7 +463,7 @@ namespace GalaxyBookManager
                 LogManager.Instance.Write(this, null, nameof(OnBTInfoSync));
 
                 // launch the UWP Start Settings app
-                bool launched = await Launcher.LaunchUriAsync(new Uri("sec-uap-galaxysetting://btsync"));
+                await Launcher.LaunchUriAsync(new Uri("sec-uap-galaxysetting://btsync"));
             }
             catch (Exception ex)
             {
@@ -513,7 +512,7 @@ namespace GalaxyBookManager
                 {
                     var result = await ConnectWithAnimation(ulAddress);
 
-                    menu.Checked = result.bResult == true ? true : false;
+                    menu.Checked = result.bResult;
 
                     // The battery toast needs a successful connect and a non-blank DeviceCode.
                     // Every other outcome, including failure, gets the plain connect message.
@@ -838,22 +837,22 @@ namespace GalaxyBookManager
                 FormattedText formattedTextCase = new FormattedText(Properties.Resources.W10_SETTING_BTINFOSYNC_CASE, culture, flowDirection, typeface, 12, fontBrush, pixelsPerDip);
 
                 // A combined Earbuds value takes the left slot in place of Left.
-                string temp_left = string.IsNullOrEmpty(result.Earbuds) ? result.Left : result.Earbuds;
+                string leftLevel = string.IsNullOrEmpty(result.Earbuds) ? result.Left : result.Earbuds;
                 // In the two-slot layout the right slot shows Case when it is present, otherwise
                 // Right. In the three-slot layout Case has its own slot, so the middle slot always
                 // shows Right.
-                string temp_right = string.IsNullOrEmpty(result.Case) || displayCount == 3 ? result.Right : result.Case;
+                string rightLevel = string.IsNullOrEmpty(result.Case) || displayCount == 3 ? result.Right : result.Case;
 
                 //Left Percent
-                FormattedText formattedTextLeftPercent = new FormattedText((temp_left) + (int.TryParse(temp_left, out int temp) ? "%" : ""), culture, flowDirection, typeface, 14, fontBrush, pixelsPerDip);
+                FormattedText formattedTextLeftPercent = new FormattedText(leftLevel + (int.TryParse(leftLevel, out _) ? "%" : ""), culture, flowDirection, typeface, 14, fontBrush, pixelsPerDip);
                 //Right Percent
-                FormattedText formattedTextRightPercent = new FormattedText((temp_right) + (int.TryParse(temp_right, out temp) ? "%" : ""), culture, flowDirection, typeface, 14, fontBrush, pixelsPerDip);
+                FormattedText formattedTextRightPercent = new FormattedText(rightLevel + (int.TryParse(rightLevel, out _) ? "%" : ""), culture, flowDirection, typeface, 14, fontBrush, pixelsPerDip);
                 //Case Percent
-                FormattedText formattedTextCasePercent = new FormattedText((result.Case) + (int.TryParse(result.Case, out temp) ? "%" : ""), culture, flowDirection, typeface, 14, fontBrush, pixelsPerDip);
+                FormattedText formattedTextCasePercent = new FormattedText(result.Case + (int.TryParse(result.Case, out _) ? "%" : ""), culture, flowDirection, typeface, 14, fontBrush, pixelsPerDip);
 
                 ////배터리 이미지
-                BitmapImage batteryImage_Left = new BitmapImage(new Uri(appActPath + GetBatteryImage(temp_left)));
-                BitmapImage batteryImage_Right = new BitmapImage(new Uri(appActPath + GetBatteryImage(temp_right)));
+                BitmapImage batteryImage_Left = new BitmapImage(new Uri(appActPath + GetBatteryImage(leftLevel)));
+                BitmapImage batteryImage_Right = new BitmapImage(new Uri(appActPath + GetBatteryImage(rightLevel)));
                 BitmapImage batteryImage_Case = new BitmapImage(new Uri(appActPath + GetBatteryImage(result.Case)));
 
                 LogManager.Instance.Write(this, "DrawingContext Start - displayCount = " + displayCount, nameof(GeneratePNG));
@@ -878,13 +877,13 @@ namespace GalaxyBookManager
                             // 125, so 50% gives a height of 4 + 10 = 14, drawn from y = 111.
                             // int.Parse only sees numeric text here, because GetBatteryImage
                             // returns the _BG images only after int.TryParse has succeeded.
-                            drawingContext.DrawRectangle(GetBatteryBrush(batteryImage_Left.UriSource.AbsolutePath, temp_left), null, new Rect(leftBatRect.Left, leftBatRect.Bottom - 4 - (21 * int.Parse(temp_left) / 100), leftBatRect.Width, 4 + (21 * int.Parse(temp_left) / 100)));
+                            drawingContext.DrawRectangle(GetBatteryBrush(batteryImage_Left.UriSource.AbsolutePath, leftLevel), null, new Rect(leftBatRect.Left, leftBatRect.Bottom - 4 - (21 * int.Parse(leftLevel) / 100), leftBatRect.Width, 4 + (21 * int.Parse(leftLevel) / 100)));
                         }
 
                         if (batteryImage_Right.UriSource.AbsolutePath.Contains("batter_Green_BG.png") ||
                             batteryImage_Right.UriSource.AbsolutePath.Contains("batter_Red_BG.png"))
                         {
-                            drawingContext.DrawRectangle(GetBatteryBrush(batteryImage_Right.UriSource.AbsolutePath, temp_right), null, new Rect(centerBatRect.Left, centerBatRect.Bottom - 4 - (21 * int.Parse(temp_right) / 100), centerBatRect.Width, 4 + (21 * int.Parse(temp_right) / 100)));
+                            drawingContext.DrawRectangle(GetBatteryBrush(batteryImage_Right.UriSource.AbsolutePath, rightLevel), null, new Rect(centerBatRect.Left, centerBatRect.Bottom - 4 - (21 * int.Parse(rightLevel) / 100), centerBatRect.Width, 4 + (21 * int.Parse(rightLevel) / 100)));
                         }
 
                         if (batteryImage_Case.UriSource.AbsolutePath.Contains("batter_Green_BG.png") ||
@@ -911,13 +910,13 @@ namespace GalaxyBookManager
                         if (batteryImage_Left.UriSource.AbsolutePath.Contains("batter_Green_BG.png") ||
                             batteryImage_Left.UriSource.AbsolutePath.Contains("batter_Red_BG.png"))
                         {
-                            drawingContext.DrawRectangle(GetBatteryBrush(batteryImage_Left.UriSource.AbsolutePath, temp_left), null, new Rect(leftRect.Left, leftRect.Bottom - 4 - (21 * int.Parse(temp_left) / 100), leftRect.Width, 4 + (21 * int.Parse(temp_left) / 100)));
+                            drawingContext.DrawRectangle(GetBatteryBrush(batteryImage_Left.UriSource.AbsolutePath, leftLevel), null, new Rect(leftRect.Left, leftRect.Bottom - 4 - (21 * int.Parse(leftLevel) / 100), leftRect.Width, 4 + (21 * int.Parse(leftLevel) / 100)));
                         }
 
                         if (batteryImage_Right.UriSource.AbsolutePath.Contains("batter_Green_BG.png") ||
                             batteryImage_Right.UriSource.AbsolutePath.Contains("batter_Red_BG.png"))
                         {
-                            drawingContext.DrawRectangle(GetBatteryBrush(batteryImage_Right.UriSource.AbsolutePath, temp_right), null, new Rect(rightRect.Left, rightRect.Bottom - 4 - (21 * int.Parse(temp_right) / 100), rightRect.Width, 4 + (21 * int.Parse(temp_right) / 100)));
+                            drawingContext.DrawRectangle(GetBatteryBrush(batteryImage_Right.UriSource.AbsolutePath, rightLevel), null, new Rect(rightRect.Left, rightRect.Bottom - 4 - (21 * int.Parse(rightLevel) / 100), rightRect.Width, 4 + (21 * int.Parse(rightLevel) / 100)));
                         }
 
                         //L or R
@@ -981,13 +980,12 @@ namespace GalaxyBookManager
             // follows the theme. Numeric values map as follows: exactly 100 gives Green_100,
             // 30..99 gives Green_BG, 10..29 gives Red_BG, and anything lower gives Red_!.
             // Examples: 45 gives Green_BG, 15 gives Red_BG, 5 gives Red_!.
-            if (!int.TryParse(percent, out int temp))
+            if (!int.TryParse(percent, out int batteryPercent))
             {
                 filename = currentTheme == WindowsTheme.Light ? "Battery/batter_Gray_Light.png" : "Battery/batter_Gray_Dark.png";
             }
             else
             {
-                var batteryPercent = int.Parse(percent);
                 if (batteryPercent == 100)
                 {
                     filename = "Battery/batter_Green_100.png";

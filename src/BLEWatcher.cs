@@ -122,10 +122,10 @@ namespace GalaxyBookManager
         /// </summary>
         public void UpdateState(BTDevice device)
         {
-            BLEDevice btDevice = _BLEDeviceList.Find((BLEDevice x) => x.MacAddress == device.MacAddress);
-            if (btDevice != null)
+            BLEDevice bleDevice = _BLEDeviceList.Find((BLEDevice x) => x.MacAddress == device.MacAddress);
+            if (bleDevice != null)
             {
-                btDevice.Status = device.Status;
+                bleDevice.Status = device.Status;
             }
         }
 
@@ -139,26 +139,26 @@ namespace GalaxyBookManager
                 // Removal is collected first because removing from a List inside its own foreach
                 // throws InvalidOperationException.
                 List<BLEDevice> removeDevices = new List<BLEDevice>();
-                foreach (BLEDevice dvcs in _BLEDeviceList)
+                foreach (BLEDevice bleDevice in _BLEDeviceList)
                 {
-                    if (cachedDevices.Exists((x) => x.MacAddress == dvcs.MacAddress) == false)
+                    if (cachedDevices.Exists((x) => x.MacAddress == bleDevice.MacAddress) == false)
                     {
-                        removeDevices.Add(dvcs);
+                        removeDevices.Add(bleDevice);
                     }
                 }
-                foreach (BLEDevice dvcs in removeDevices)
+                foreach (BLEDevice bleDevice in removeDevices)
                 {
-                    _BLEDeviceList.Remove(dvcs);
+                    _BLEDeviceList.Remove(bleDevice);
                 }
                 removeDevices.Clear();
                 removeDevices = null;
 
                 foreach (BTDevice device in cachedDevices)
                 {
-                    BLEDevice dvc = _BLEDeviceList.Find((x) => x.MacAddress == device.MacAddress);
-                    if (dvc != null)
+                    BLEDevice bleDevice = _BLEDeviceList.Find((x) => x.MacAddress == device.MacAddress);
+                    if (bleDevice != null)
                     {
-                        dvc.Update(device);
+                        bleDevice.Update(device);
                     }
                     else
                     {
@@ -196,7 +196,7 @@ namespace GalaxyBookManager
 
             BLEDBFilePath += @"\Packages\QUAVILORELECTRONICSCoLtd.GalaxyBook_wyx1vj98g3asy\LocalState/BLEDeviceList.BLE";
 
-            var BLEWatcherList = new List<BLEDevice>();
+            var bleDeviceList = new List<BLEDevice>();
             if (File.Exists(BLEDBFilePath))
             {
                 LogManager.Instance.Write(this, $"BLEDeviceList exsit");
@@ -208,15 +208,15 @@ namespace GalaxyBookManager
                     var root = new XmlRootAttribute();
                     root.ElementName = "BLEDeviceListProperties";
                     root.IsNullable = true;
-                    var xmlCommand = new XmlSerializer(typeof(List<BLEDevice>), root);
+                    var serializer = new XmlSerializer(typeof(List<BLEDevice>), root);
 
-                    BLEWatcherList = xmlCommand.Deserialize(sr) as List<BLEDevice>;
+                    bleDeviceList = serializer.Deserialize(sr) as List<BLEDevice>;
 
                     sr.Close();
                     sr.Dispose();
                     sr = null;
 
-                    foreach (BLEDevice device in BLEWatcherList)
+                    foreach (BLEDevice device in bleDeviceList)
                     {
                         LogManager.Instance.Write(this, "DeviceName = " + device.DeviceName);
                     }
@@ -237,16 +237,16 @@ namespace GalaxyBookManager
                     // A file that fails to parse is deleted and an empty list is returned, so the
                     // next Save starts a fresh store.
                     File.Delete(BLEDBFilePath);
-                    BLEWatcherList.Clear();
+                    bleDeviceList.Clear();
                 }
             }
             else
             {
                 LogManager.Instance.Write(this, $"BLEDBFilePath not exsit");
-                BLEWatcherList.Clear();
+                bleDeviceList.Clear();
             }
 
-            return BLEWatcherList;
+            return bleDeviceList;
         }
 
         public void Save(List<BLEDevice> bleDeviceList)
@@ -259,12 +259,12 @@ namespace GalaxyBookManager
                 var root = new XmlRootAttribute();
                 root.ElementName = "BLEDeviceListProperties";
                 root.IsNullable = true;
-                var xmlCommand = new XmlSerializer(typeof(List<BLEDevice>), root);
+                var serializer = new XmlSerializer(typeof(List<BLEDevice>), root);
 
                 // Overwrites the whole file. Failures are only logged, so the in-memory list can
                 // run ahead of the stored one.
                 StreamWriter sw = new StreamWriter(BLEDBFilePath);
-                xmlCommand.Serialize(sw, bleDeviceList);
+                serializer.Serialize(sw, bleDeviceList);
                 sw.Flush();
                 sw.Close();
                 sw.Dispose();
@@ -360,38 +360,38 @@ namespace GalaxyBookManager
                         // hex[7] is the low nibble of payload byte 3.
                         if (hex[7].Equals('2'))
                         {
-                            BTDevice dvcs = BTInfoManager.Instance.GetBTDevices().Find((x) => x.MacAddress == bledevice.MacAddress);
+                            BTDevice btDevice = BTInfoManager.Instance.GetBTDevices().Find((x) => x.MacAddress == bledevice.MacAddress);
                             // Byte 5 = 0x15: IconType is bytes 5..6 and DeviceCode is bytes
                             // 12..13.
                             if (hex.Substring(10, 2).Equals("15"))
                             {
-                                dvcs.IconType = hex.Substring(10, 4);
-                                dvcs.ManufacturerData = companyId + hex + bledevice.ManufacturerDataScanResponse;
+                                btDevice.IconType = hex.Substring(10, 4);
+                                btDevice.ManufacturerData = companyId + hex + bledevice.ManufacturerDataScanResponse;
                                 // Prefixes the byte count like an AD length field. Example: 3
                                 // bytes of type and ID + 14 payload + 13 scan-response = 30 bytes,
                                 // so "1e" is prepended.
-                                dvcs.ManufacturerData = (dvcs.ManufacturerData.Length / 2).ToString("x2") + dvcs.ManufacturerData;
-                                dvcs.DeviceCode = hex.Substring(24, 4);
-                                bledevice.DeviceCode = dvcs.DeviceCode;
+                                btDevice.ManufacturerData = (btDevice.ManufacturerData.Length / 2).ToString("x2") + btDevice.ManufacturerData;
+                                btDevice.DeviceCode = hex.Substring(24, 4);
+                                bledevice.DeviceCode = btDevice.DeviceCode;
                             }
                             else
                             {
                                 // DeviceCode stays empty on this path, so the block is entered
                                 // again on the next matching advertisement.
-                                dvcs.IconType = hex.Substring(10, 4);
-                                dvcs.ManufacturerData = companyId + hex + bledevice.ManufacturerDataScanResponse;
-                                dvcs.ManufacturerData = (dvcs.ManufacturerData.Length / 2).ToString("x2") + dvcs.ManufacturerData;
+                                btDevice.IconType = hex.Substring(10, 4);
+                                btDevice.ManufacturerData = companyId + hex + bledevice.ManufacturerDataScanResponse;
+                                btDevice.ManufacturerData = (btDevice.ManufacturerData.Length / 2).ToString("x2") + btDevice.ManufacturerData;
                             }
                         }
                         else
                         {
-                            BTDevice dvcs = BTInfoManager.Instance.GetBTDevices().Find((x) => x.MacAddress == bledevice.MacAddress);
-                            dvcs.ManufacturerData = companyId + hex + bledevice.ManufacturerDataScanResponse;
-                            dvcs.ManufacturerData = (dvcs.ManufacturerData.Length / 2).ToString("x2") + dvcs.ManufacturerData;
+                            BTDevice btDevice = BTInfoManager.Instance.GetBTDevices().Find((x) => x.MacAddress == bledevice.MacAddress);
+                            btDevice.ManufacturerData = companyId + hex + bledevice.ManufacturerDataScanResponse;
+                            btDevice.ManufacturerData = (btDevice.ManufacturerData.Length / 2).ToString("x2") + btDevice.ManufacturerData;
                             // "0100" is the code used when the nibble is not 2, and it is excluded
                             // from the artwork fetch below.
-                            dvcs.DeviceCode = "0100";
-                            bledevice.DeviceCode = dvcs.DeviceCode;
+                            btDevice.DeviceCode = "0100";
+                            bledevice.DeviceCode = btDevice.DeviceCode;
                         }
 
                         string appPath = Directory.GetParent(Assembly.GetExecutingAssembly().Location).FullName + "/Image/";
@@ -567,9 +567,9 @@ namespace GalaxyBookManager
                 // characters of "Connect," leaves the MAC text.
                 if (e.Arguments.Contains("Connect"))
                 {
-                    string deviceName = e.Arguments.Remove(0, 8);
-                    LogManager.Instance.Write(this, $"{deviceName} - Try connect");
-                    BTBattery battery = await TrayManager.Instance.ConnectWithAnimation(BTManager.Instance.GetMACAddress(deviceName));
+                    string MAC = e.Arguments.Remove(0, 8);
+                    LogManager.Instance.Write(this, $"{MAC} - Try connect");
+                    BTBattery battery = await TrayManager.Instance.ConnectWithAnimation(BTManager.Instance.GetMACAddress(MAC));
                     LogManager.Instance.Write(this, $"result = {battery.bResult}");
                     if (battery.bResult && !string.IsNullOrWhiteSpace(battery.DeviceCode))
                     {

@@ -26,15 +26,15 @@ namespace GalaxyBookManager
         public BLEDevice()
         { }
 
-        public BLEDevice(BTDevice bTDevice)
+        public BLEDevice(BTDevice btDevice)
         {
-            DeviceName = bTDevice.DeviceName;
-            MacAddress = bTDevice.MacAddress;
-            Status = bTDevice.Status;
-            DeviceCode = bTDevice.DeviceCode;
+            DeviceName = btDevice.DeviceName;
+            MacAddress = btDevice.MacAddress;
+            Status = btDevice.Status;
+            DeviceCode = btDevice.DeviceCode;
             // Starts empty because BTDevice supplies no sequence number.
             SequenceNumber = string.Empty;
-            Sync = bTDevice.Sync;
+            Sync = btDevice.Sync;
             bOpenSocket = false;
         }
 
@@ -42,13 +42,13 @@ namespace GalaxyBookManager
         /// Refreshes only the fields copied from BTDevice, so SequenceNumber, bOpenSocket and the
         /// scan-response fields keep their current values.
         /// </summary>
-        public void Update(BTDevice bTDevice)
+        public void Update(BTDevice btDevice)
         {
-            DeviceName = bTDevice.DeviceName;
-            MacAddress = bTDevice.MacAddress;
-            Status = bTDevice.Status;
-            DeviceCode = bTDevice.DeviceCode;
-            Sync = bTDevice.Sync;
+            DeviceName = btDevice.DeviceName;
+            MacAddress = btDevice.MacAddress;
+            Status = btDevice.Status;
+            DeviceCode = btDevice.DeviceCode;
+            Sync = btDevice.Sync;
         }
     }
 

@@ -716,15 +716,15 @@ namespace GalaxyBookManager
 
                 // Battery images and device pictures are read from the Image folder beside the
                 // executing assembly.
-                string appActPath = Directory.GetParent(Assembly.GetExecutingAssembly().Location).FullName + "/Image/";
+                string appPath = Directory.GetParent(Assembly.GetExecutingAssembly().Location).FullName + "/Image/";
 
-                LogManager.Instance.Write(this, "appPath = " + appActPath, nameof(GeneratePNG));
+                LogManager.Instance.Write(this, "appPath = " + appPath, nameof(GeneratePNG));
 
                 // Lookup order for the device picture: a DeviceCode_Battery.png in the app's Image
                 // folder, then (under UWP) the same name in LocalFolder, then a picture chosen
                 // from the device name. A null or empty DeviceCode yields the plain name
                 // "_Battery.png".
-                string imagePath = appActPath +
+                string imagePath = appPath +
                                    (string.IsNullOrEmpty(result.DeviceCode) ? "" : result.DeviceCode) + "_Battery.png";
 
                 //There is no resource for the device.
@@ -743,27 +743,27 @@ namespace GalaxyBookManager
                         // one in this chain.
                         if (name.Contains("Buds+"))
                         {
-                            imagePath = appActPath + @"BudsPlus_Battery.png";
+                            imagePath = appPath + @"BudsPlus_Battery.png";
                         }
                         else if (name.Contains("Buds Live"))
                         {
-                            imagePath = appActPath + @"BudsLive_Battery.png";
+                            imagePath = appPath + @"BudsLive_Battery.png";
                         }
                         else if (name.Contains("Buds Pro"))
                         {
-                            imagePath = appActPath + @"BudsPro_Battery.png";
+                            imagePath = appPath + @"BudsPro_Battery.png";
                         }
                         else if (name.Contains("Buds FE"))
                         {
-                            imagePath = appActPath + @"BudsFE_IMG_Battery.png";
+                            imagePath = appPath + @"BudsFE_IMG_Battery.png";
                         }
                         else if (name.Contains("Buds2"))
                         {
-                            imagePath = appActPath + @"Buds2_Battery.png";
+                            imagePath = appPath + @"Buds2_Battery.png";
                         }
                         else
                         {
-                            imagePath = appActPath + @"Buds_Battery.png";
+                            imagePath = appPath + @"Buds_Battery.png";
                         }
 
                         //In the case of a device not registered with Galaxy In, an attempt is made to acquire the device resource again.
@@ -851,9 +851,9 @@ namespace GalaxyBookManager
                 FormattedText formattedTextCasePercent = new FormattedText(result.Case + (int.TryParse(result.Case, out _) ? "%" : ""), culture, flowDirection, typeface, 14, fontBrush, pixelsPerDip);
 
                 ////배터리 이미지
-                BitmapImage batteryImage_Left = new BitmapImage(new Uri(appActPath + GetBatteryImage(leftLevel)));
-                BitmapImage batteryImage_Right = new BitmapImage(new Uri(appActPath + GetBatteryImage(rightLevel)));
-                BitmapImage batteryImage_Case = new BitmapImage(new Uri(appActPath + GetBatteryImage(result.Case)));
+                BitmapImage batteryImage_Left = new BitmapImage(new Uri(appPath + GetBatteryImage(leftLevel)));
+                BitmapImage batteryImage_Right = new BitmapImage(new Uri(appPath + GetBatteryImage(rightLevel)));
+                BitmapImage batteryImage_Case = new BitmapImage(new Uri(appPath + GetBatteryImage(result.Case)));
 
                 LogManager.Instance.Write(this, "DrawingContext Start - displayCount = " + displayCount, nameof(GeneratePNG));
 
